@@ -727,8 +727,9 @@ namespace SDRSharp.kinetic {
         private void ProcessRXPacket(byte[] msgBuf, int nBytes)
         {
             byte packetType;
-            // A frame needs at least a type byte plus data, so anything shorter is dropped.
-            if (nBytes < 2) return;
+            // The count includes the two checksum bytes. A frame needs at least a type byte plus
+            // data, so anything shorter is dropped.
+            if (nBytes < 4) return;
 
             packetType = msgBuf[0];
 
