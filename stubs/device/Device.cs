@@ -19,7 +19,8 @@ class Device
     const double ToneHz = 10000;
     const int SamplesPerPacket = 240;
 
-    static volatile int sampleBits = 16;
+    // No samples go out on a connection until the plug-in has configured their width.
+    static volatile int sampleBits;
 
     static void Main(string[] args)
     {
@@ -31,6 +32,7 @@ class Device
             using (var client = listener.AcceptTcpClient())
             {
                 Console.WriteLine("Connected");
+                sampleBits = 0;
                 var stream = client.GetStream();
                 var reader = new Thread(() => ReadFrames(stream)) { IsBackground = true };
                 reader.Start();
@@ -113,11 +115,13 @@ class Device
     }
 
     /// <summary>
-    /// Sends packets of a tone at half of full scale, as many as keep pace with the sample rate,
-    /// while the plug-in stays connected.
+    /// Once the width is configured, sends packets of a tone at half of full scale, as many as
+    /// keep pace with the sample rate, while the plug-in stays connected.
     /// </summary>
     static void StreamSamples(NetworkStream stream, Thread reader)
     {
+        while (sampleBits == 0 && reader.IsAlive)
+            Thread.Sleep(5);
         var clock = Stopwatch.StartNew();
         long samplesSent = 0;
         double phase = 0;
