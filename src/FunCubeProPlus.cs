@@ -205,11 +205,12 @@ namespace SDRSharp.kinetic {
         }
 
         /// <summary>
-        /// The finalizer routes to Dispose, which suppresses a second finalization.
+        /// The finalizer runs on the finalizer thread, so it leaves the dialog, which belongs to the
+        /// UI thread, alone and releases only the device handle. Dispose suppresses it.
         /// </summary>
         ~kineticIO()
         {
-            Dispose();
+            CloseKineticUSBDevice();
         }
 
         public void Dispose()
@@ -385,7 +386,16 @@ namespace SDRSharp.kinetic {
 
             sdrSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             sdrSocket.NoDelay = true;
-            sdrSocket.Connect(addr, port);
+            try
+            {
+                sdrSocket.Connect(addr, port);
+            }
+            catch
+            {
+                // No Stop follows a failed Start, so the socket is released here.
+                CloseSdrSocket();
+                throw;
+            }
         }
 
         private void CloseSdrSocket() {
@@ -419,9 +429,14 @@ namespace SDRSharp.kinetic {
         public void Stop() {
             _dialog.WriteDebug("Stop");
 
-            // The flag is cleared before Join so the thread's loop can finish. The socket is
-            // closed only after the thread has exited.
+            // The flag is cleared before Join so the thread's loop can finish. Shutting the socket
+            // down ends a receive that is waiting for data; the socket is closed only after the
+            // thread has exited.
             runThread = false;
+            if (sdrSocket != null && sdrSocket.Connected)
+            {
+                sdrSocket.Shutdown(SocketShutdown.Both);
+            }
             if (_sampleThread != null)
             {
                 _sampleThread.Join();
@@ -551,6 +566,10 @@ namespace SDRSharp.kinetic {
 
                     _dialog.WriteDebug("Bytes Sent = " + bytesSent);
                     DisplayHexBuf(txBuf, bytesSent);
+                    if (socketError != SocketError.Success)
+                    {
+                        throw new SocketException((int)socketError);
+                    }
                 }
             }
         }
