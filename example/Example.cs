@@ -49,6 +49,7 @@ class Example
             catch (SocketException e)
             {
                 Console.Error.WriteLine("Cannot reach the receiver: " + e.Message);
+                io.Stop();
                 return 1;
             }
             io.Stop();
