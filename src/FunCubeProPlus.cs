@@ -392,7 +392,7 @@ namespace SDRSharp.kinetic {
             }
             catch
             {
-                // No Stop follows a failed Start, so the socket is released here.
+                // A failed Start need not be followed by Stop, so the socket is released here.
                 CloseSdrSocket();
                 throw;
             }
