@@ -200,7 +200,7 @@ namespace SDRSharp.kinetic {
                     _lutPtr[i] = (i - 65536) * (1.0f / 32768.0f);
             }
 
-            _iqBuffer = UnsafeBuffer.Create(FT_FLOW_XON_XOFF, sizeof(Complex));
+            _iqBuffer = UnsafeBuffer.Create(1024, sizeof(Complex));
             _iqBufferPtr = (Complex*)_iqBuffer;
         }
 
