@@ -401,10 +401,8 @@ namespace SDRSharp.kinetic {
         private void CloseSdrSocket() {
             if (sdrSocket != null)
             {
-                {
-                    sdrSocket.Close();
-                    sdrSocket = null;
-                }
+                sdrSocket.Close();
+                sdrSocket = null;
             }
         }
 
@@ -469,10 +467,9 @@ namespace SDRSharp.kinetic {
             SetFrequency((uint)(_frequency * (1.0 + _dialog.FrequencyCorrection * 1.0e-6)));
         }
 
-        private void SetFrequency(uint frequency)
+        private void SetFrequency(uint tunerFreq)
         {
             UInt32 ifreq = 8000000;
-            uint tunerFreq = frequency;
 
             Byte[] regData = new Byte[100];
 
@@ -588,7 +585,7 @@ namespace SDRSharp.kinetic {
             regCmd[0] = txPktTag++;
             // The header is 11 bytes: tag, opcode, a zero byte, then register number, subgroup,
             // group and byte count, each as 16-bit little-endian.
-            regCmd[1] = (byte)((opcode & 0xff));
+            regCmd[1] = (byte)(opcode & 0xff);
             regCmd[2] = 0;
             regCmd[3] = (byte)(regNum & 0xff);
             regCmd[4] = (byte)(regNum >> 8);
