@@ -766,10 +766,10 @@ namespace SDRSharp.kinetic {
 
             // This is bytes per complex sample: 8 bits gives 2, 12 gives 3 and 16 gives 4. Any
             // other SampleBits value falls through to the 4-byte branch.
-            Int32 pckLength = _dialog.SampleBits / 4;
+            Int32 bytesPerSample = _dialog.SampleBits / 4;
             // The length already excludes the type byte and the two trailing checksum bytes. With
             // 16-bit samples, 1032 bytes gives (1032 - 8) / 4 = 256 samples.
-            Int32 cplxCount = (len - IQ_PACKET_HEADER_SIZE) / pckLength;
+            Int32 cplxCount = (len - IQ_PACKET_HEADER_SIZE) / bytesPerSample;
             // The count is capped so that writes never run past the end of the complex buffer.
             if (cplxCount > _iqBuffer.Length)
                 cplxCount = _iqBuffer.Length;
@@ -778,7 +778,7 @@ namespace SDRSharp.kinetic {
             offset += IQ_PACKET_HEADER_SIZE;
             for (int j = 0; j < cplxCount; j++) {
 
-                if (pckLength == 2)
+                if (bytesPerSample == 2)
                 {
                     // In 8-bit mode the byte becomes the high half of the index. For example, 0x80
                     // * 256 = 32768 maps to -1.0 and 0x7F maps to about 0.992.
@@ -787,7 +787,7 @@ namespace SDRSharp.kinetic {
                     dest->Imag = _lutPtr[msgBuf[offset] * 256];
                     offset++;
                 }
-                else if (pckLength == 3)
+                else if (bytesPerSample == 3)
                 {
                     // In 12-bit mode three bytes carry two values. Each is shifted left 4 to form
                     // a 16-bit index. For example, bytes 34 12 AB give a real index of 0x2340
